@@ -1,5 +1,5 @@
 using Jaltevik.MQPlayer.Interfaces;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Practices.Unity.Configuration;
 using Microsoft.Win32;
 using System;
@@ -47,7 +47,7 @@ namespace DallaRo
 						}
 					}
 				}
-				RunMQPlayer(args);
+				RunMQPlayer(args).GetAwaiter().GetResult();
 			}
 			catch (Exception e)
 			{
@@ -55,10 +55,7 @@ namespace DallaRo
 			}
 		}
 
-		/// <summary>
-		/// async void: exceptions thrown after the first await do not reach the catch in Main.
-		/// </summary>
-		static async void RunMQPlayer(string[] args)
+		static async Task RunMQPlayer(string[] args)
 		{
 			// exe full path
 			var exeFullName = Assembly.GetExecutingAssembly().GetName().CodeBase.Replace("file:///", string.Empty).Replace('/', '\\');
@@ -115,7 +112,7 @@ namespace DallaRo
 				{
 					// Plugins change the settings before the JSON file and command line are built
 					// from them.
-					await Task.WhenAll(supportServices.Plugins.Select(p => p.ModifyPlayerSettings(settings)));
+					await Task.WhenAll(supportServices.Plugins.Select(p => p.ModifyPlayerSettings(settings))).ConfigureAwait(false);
 
 					echoWebSocket.Start();
 

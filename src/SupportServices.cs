@@ -1,5 +1,6 @@
 using Jaltevik.MQPlayer.Interfaces;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Injection;
 using System;
 using System.Collections.Generic;
 

@@ -105,6 +105,7 @@ namespace DallaRo
 			{
 				try
 				{
+					EventLog.WriteEntry(EVENT_LOG_SOURCE_NAME, msg.Text);
 					respond(Response.Success.ToJson());
 				}
 				catch (Exception e)
