@@ -2,7 +2,7 @@
 // It prints its command line and the settings JSON that --jsclientsettings names, sends one
 // event-log and one proof-of-play message to the URLs in that JSON, and exits.
 // --stand-in-exit-code=N exits with N; --stand-in-leave-marker leaves the restart marker
-// %TEMP%\Dise_RestartPlayer.tmp behind.
+// %TEMP%\Dise_RestartPlayer.tmp behind; --stand-in-wait=N runs N seconds longer.
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
@@ -26,6 +26,7 @@ static class Player
 			Send((string)settings["eventLogUrl"], "{\"source\":\"MQPlayer\",\"text\":\"Player started\"}", true);
 			Send((string)settings["displayLogUrl"], "{\"source\":\"MQPlayer\",\"id\":\"" + Guid.NewGuid() + "\",\"time\":\"" + DateTime.UtcNow.ToString("o") + "\",\"type\":\"Start\"}", false);
 		}
+		Thread.Sleep(TimeSpan.FromSeconds(int.Parse(Option("--stand-in-wait") ?? "0")));
 		if (args.Contains("--stand-in-leave-marker"))
 			File.WriteAllText(Path.Combine(Path.GetTempPath(), "Dise_RestartPlayer.tmp"), "");
 		return int.Parse(Option("--stand-in-exit-code") ?? "0");
