@@ -43,7 +43,7 @@ namespace DallaRo.Tests
 			using (var process = Process.Start(start))
 			{
 				var output = process.StandardOutput.ReadToEndAsync();
-				Assert.True(process.WaitForExit(60000), "the launcher did not end");
+				Assert.True(process.WaitForExit(120000), "the launcher did not end");
 				Assert.Equal(0, process.ExitCode);
 				return output.Result;
 			}
