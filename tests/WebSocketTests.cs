@@ -87,6 +87,7 @@ namespace DallaRo.Tests
 			container.Resolve<IProofOfPlay>().OnProofOfPlay += received.Add;
 			var client = Connect(port, "/PoP");
 			var id = Guid.NewGuid();
+			Send(client, "{not json");
 			Send(client, $"{{\"source\":\"mqplayer\",\"id\":\"{Guid.NewGuid()}\",\"time\":\"2026-12-13T10:00:00Z\"}}");
 			Send(client, $"{{\"source\":\"MQPlayer\",\"id\":\"not a guid\",\"time\":\"2026-12-13T10:00:00Z\"}}");
 			Send(client, $"{{\"source\":\"MQPlayer\",\"id\":\"{Guid.NewGuid()}\",\"time\":\"not a time\"}}");
