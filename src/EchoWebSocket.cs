@@ -87,7 +87,7 @@ namespace DallaRo
         foreach (var ciph in ciphSessions)
           _sessions.Remove(ciph);
 
-      foreach (var session in snapshot)
+      foreach (var session in snapshot.Except(ciphSessions))
       {
         if (session.Connected && session != receiveSession && string.Compare(sourceSockName, trimPath(session.Path), true) == 0)
           try
