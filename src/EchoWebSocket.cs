@@ -70,24 +70,24 @@ namespace DallaRo
       lock (_sessionsSync)
         snapshot = _sessions.ToArray();
       // Sessions that are closed or have no path are removed before relaying.
-      var ciphSessions = snapshot
+      var terminateSessions = snapshot
           .Where(session => !session.Connected || session.Path == null)
           .Distinct()
           .ToArray();// sockets that are not available anymore
 
-      string trimPath(string ck)
+      string trimPath(string path)
       {
-        Match sockPath = exp.Match(ck ?? "");
+        Match sockPath = exp.Match(path ?? "");
         if (!sockPath.Success)
           return "";
         return sockPath.Value.Trim('/');
       }
 
       lock (_sessionsSync)
-        foreach (var ciph in ciphSessions)
-          _sessions.Remove(ciph);
+        foreach (var session in terminateSessions)
+          _sessions.Remove(session);
 
-      foreach (var session in snapshot.Except(ciphSessions))
+      foreach (var session in snapshot.Except(terminateSessions))
       {
         if (session.Connected && session != receiveSession && string.Compare(sourceSockName, trimPath(session.Path), true) == 0)
           try
