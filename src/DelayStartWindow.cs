@@ -35,13 +35,13 @@ namespace DallaRo
         private void _delayStartTimer_Tick(object sender, EventArgs e)
         {
             // Calculate elapsed delay
-            var seconds = DateTime.UtcNow - _delayStartTime;
+            var elapsed = DateTime.UtcNow - _delayStartTime;
 
             // Update progress bar value
-            var progressPercents = (int)Math.Round(100 * seconds.TotalMilliseconds / DelayStart.TotalMilliseconds);
+            var progressPercents = (int)Math.Round(100 * elapsed.TotalMilliseconds / DelayStart.TotalMilliseconds);
 
             // If timer is overdue - close the window
-            if (seconds >= DelayStart || seconds.Ticks < 0)
+            if (elapsed >= DelayStart || elapsed.Ticks < 0)
             {
                 // Stop first so no further tick runs against a closing form.
                 _delayStartTimer.Stop();

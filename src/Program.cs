@@ -32,8 +32,8 @@ namespace DallaRo
 					for (int n = 0; n < args.Length; n++)
 					{
 						if (args[n].ToLowerInvariant() != "/delay") continue;
-						var seconds = n + 1;
-						if (seconds < args.Length && int.TryParse(args[seconds], out var secondsDelay) && secondsDelay != 0)
+						var secondsIndex = n + 1;
+						if (secondsIndex < args.Length && int.TryParse(args[secondsIndex], out var secondsDelay) && secondsDelay != 0)
 						{
 							if (showWindow)
 							{
