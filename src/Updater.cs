@@ -14,7 +14,7 @@ namespace DallaRo
     struct InstalledFile
     {
       public string Filename;
-      public DateTime Modified;
+      public DateTime Created;
     }
 
     DirectoryInfo progPacksFolder;
@@ -53,7 +53,7 @@ namespace DallaRo
           var fn = Path.GetFileName(pi.Filename);
           // A package counts as installed only when the name (ignoring case) and the creation time
           // both match. A file copied in again with a new creation time is installed again.
-          return string.Compare(msiFI.Name, fn, true) == 0 && pi.Modified == msiFI.CreationTime;
+          return string.Compare(msiFI.Name, fn, true) == 0 && pi.Created == msiFI.CreationTime;
         }))
         {
           InstallUpdate(msiFI);
@@ -110,7 +110,7 @@ namespace DallaRo
             yield return new InstalledFile()
             {
               Filename = string.Join(" ", tokens.Take(tokens.Length - 1)),
-              Modified = DateTime.Parse(tokens.LastOrDefault())
+              Created = DateTime.Parse(tokens.LastOrDefault())
             };
         }
       }
