@@ -28,9 +28,7 @@ namespace DallaRo
         computerName = settings.UniqueComputerId
       };
 
-      var result = JsonConvert.SerializeObject(json);
-
-      return result;
+      return JsonConvert.SerializeObject(json);
     }
 
     /// <summary>

@@ -63,9 +63,7 @@ namespace DallaRo
         })
         .Concat(ReadDirectParams(Path.Combine(settings.LauncherFolderPath, DirectParametersFilename), null));
 
-      var result = string.Join(" ", parameters.ToArray());
-
-      return result;
+      return string.Join(" ", parameters.ToArray());
     }
 
     /// <summary>

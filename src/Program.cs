@@ -130,7 +130,7 @@ namespace DallaRo
 					}
 					var parameters = ParametersGenerator.GetParameters(settings);
 					var isTemporaryCefCacheRetry = false;
-					Trace.WriteLine("DallaRo: Command line: " + $"{launchExe} {parameters}");
+					Trace.WriteLine($"DallaRo: Command line: {launchExe} {parameters}");
 					var tmp = new FileInfo(Environment.ExpandEnvironmentVariables(RestartPlayerTmpFilename));
 					// If the restart marker is left over from an earlier run, the first launch is
 					// already the cleared-cache retry.
@@ -224,7 +224,7 @@ namespace DallaRo
 
 		static PlayerSettings GetPlayerSettings(bool isDebug, bool useSandBox, bool noSwipeHistory, string exePath, int wsPort)
 		{
-			var res = new PlayerSettings
+			return new PlayerSettings
 			{
 				ClientId = string.IsNullOrWhiteSpace(DallaRo.Properties.Settings.Default.PritavelClientId) ? (Guid?)null : new Guid(DallaRo.Properties.Settings.Default.PritavelClientId),
 				LauncherFolderPath = exePath,
@@ -244,7 +244,6 @@ namespace DallaRo
 				NoSwipeHistory = noSwipeHistory,
 				Version = InstalledVersion,
 			};
-			return res;
 		}
 
         private static bool _isMQVersion = true;
@@ -265,7 +264,7 @@ namespace DallaRo
 						var val = key.GetValue(valueName);
 						// Returns null when the key or value is missing, or the value is not a
 						// string.
-						return (val is string) ? val as string : null;
+						return val as string;
 					}
 				}
 				catch
